@@ -1,0 +1,20 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
+{
+	public class LicenseViewModel
+	{
+		/// <summary>
+		/// "trial" or "license"; only the latter fills name, key, hash and upgrade date.
+		/// </summary>
+		public string LicenseType { get; set; }
+
+		public string LicenseName { get; set; }
+
+		public string LicenseKey { get; set; }
+
+		public DateTime? FreeUpgradeExpirationDate { get; set; }
+
+		public int? Quantity { get; set; }
+
+		public string LicenseKeyHash { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+using Autofac;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines
+{
+	public class MyTimelinesModule : Module
+	{
+		protected override void Load(ContainerBuilder builder)
+		{
+			// One instance per lifetime scope, so services sharing a scope reuse the same object.
+			builder.RegisterType<MyTimelinesControllerService>().InstancePerLifetimeScope();
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Oblatix.ManicTime.Server;
+
+public static class EnumerableExtensions
+{
+    public static bool IsNullOrEmpty<T>([NotNullWhen(false)] this IList<T>? collection)
+    {
+        return collection == null || collection.Count == 0;
+    }
+}

@@ -1,0 +1,50 @@
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server;
+
+public class ErrorHelper
+{
+    private readonly ITimelineService _timelineService;
+    private readonly IUserDatabase _userDatabase;
+
+    public ErrorHelper(ITimelineService timelineService, IUserDatabase userDatabase)
+    {
+        _timelineService = timelineService;
+        _userDatabase = userDatabase;
+    }
+
+    public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
+    {
+        Tuple<string, string, string, string>? tuple = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+
+        return tuple == null
+            ? $"Error on timeline {timelineKey}. {ex}"
+            : $"Error on timeline {tuple.Item1}, {tuple.Item2}, {tuple.Item3}, {tuple.Item4}. {ex}";
+    }
+
+    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+
+            if (timeline == null)
+                return null;
+
+            var ownerId = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false)).SingleOrDefault();
+
+            var header = Tuple.Create(timelineKey, ownerId == null ? "" : ownerId.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
+
+            return header;
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+internal static class SecretBootstrap
+{
+    internal static void InitializeKey()
+    {
+        string key = StringResources.ywn(22113);
+
+        TripleDesCipher.SetKey(key.Select(c => (byte)c).ToArray());
+        ElementCrypto.SetKey(Convert.FromBase64String(StringResources.ywn(22024)));
+    }
+
+    internal static void InitializeIv()
+    {
+        string iv = StringResources.ywn(22235);
+
+        TripleDesCipher.SetIv(iv.Select(c => (byte)c).ToArray());
+        ElementCrypto.SetIv(Convert.FromBase64String(StringResources.ywn(22210)));
+    }
+}
