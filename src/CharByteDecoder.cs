@@ -4,7 +4,7 @@ using System.Linq;
 
 internal static class CharByteDecoder
 {
-    private static readonly Dictionary<char, byte> Alphabet = ((IEnumerable<char>)StringResources.ywn(24020)).Select((c, i) => new { Char = c, Value = (byte)i }).ToDictionary(p => p.Char, p => p.Value);
+    private static readonly Dictionary<char, byte> Alphabet = ((IEnumerable<char>)StringResources.GetString(24020)).Select((c, i) => new { Char = c, Value = (byte)i }).ToDictionary(p => p.Char, p => p.Value);
 
     public static byte[] DecodeString(string data)
     {

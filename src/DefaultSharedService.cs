@@ -4,7 +4,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 internal class DefaultSharedService : ISharedService {
     private readonly SettingsLoader settingsLoader;
     private readonly GlobalAppSettings globalAppSettings;
-    private readonly string configNode = StringResources.ywn(21385);
+    private readonly string configNode = StringResources.GetString(21385);
 
     public DefaultSharedService(SettingsLoader settingsLoader, GlobalAppSettings a) {
         this.settingsLoader = settingsLoader;
@@ -12,14 +12,14 @@ internal class DefaultSharedService : ISharedService {
     }
 
     public LicenseCheckRecord? GetLicenseInfo(string tenantName, string? licenseKey) {
-        DateOnly currentSystemDate = globalAppSettings.GetSnapshot(null, ValueProvider.ywt(0) != 0).Get<DateOnly>(StringResources.ywn(23654));
+        DateOnly currentSystemDate = globalAppSettings.GetSnapshot(null, ValueProvider.GetInt32(0) != 0).Get<DateOnly>(StringResources.GetString(23654));
         LicenseDescriptor? defaultLicenseProvider = settingsLoader.ReplaceLicense(configNode, licenseKey);
         if (defaultLicenseProvider == null)
             return null;
 
         LicensePayload info = new LicensePayload(defaultLicenseProvider.LicenseName);
 
-        bool okCheckCrc = info.Prefix == CryptoHelper.HashBucket(tenantName).PadLeft(ValueProvider.ywt(20), (char)ValueProvider.ywt(21));
+        bool okCheckCrc = info.Prefix == CryptoHelper.HashBucket(tenantName).PadLeft(ValueProvider.GetInt32(20), (char)ValueProvider.GetInt32(21));
         if (!okCheckCrc)
             return null;
 
@@ -43,22 +43,22 @@ internal class DefaultSharedService : ISharedService {
         public int? SeatCount => seatCount;
 
         public LicensePayload(string licenseName) {
-            prefix = licenseName.Substring(ValueProvider.ywt(0), ValueProvider.ywt(20));
-            expiryDate = new DateOnly(ValueProvider.ywt(22), ValueProvider.ywt(2), ValueProvider.ywt(2)).AddDays(DecodeDays(licenseName.Substring(ValueProvider.ywt(20), ValueProvider.ywt(20))));
-            if (licenseName.Length != ValueProvider.ywt(23))
+            prefix = licenseName.Substring(ValueProvider.GetInt32(0), ValueProvider.GetInt32(20));
+            expiryDate = new DateOnly(ValueProvider.GetInt32(22), ValueProvider.GetInt32(2), ValueProvider.GetInt32(2)).AddDays(DecodeDays(licenseName.Substring(ValueProvider.GetInt32(20), ValueProvider.GetInt32(20))));
+            if (licenseName.Length != ValueProvider.GetInt32(23))
                 seatCount = null;
             else
-                seatCount = DecodeSeats(licenseName.Substring(ValueProvider.ywt(24), ValueProvider.ywt(19)));
+                seatCount = DecodeSeats(licenseName.Substring(ValueProvider.GetInt32(24), ValueProvider.GetInt32(19)));
         }
 
         private static int DecodeDays(string encoded) {
             byte[] digits = CharByteDecoder.DecodeString(encoded);
-            return digits[ValueProvider.ywt(0)] * ValueProvider.ywt(3) * ValueProvider.ywt(3) + digits[ValueProvider.ywt(2)] * ValueProvider.ywt(3) + digits[ValueProvider.ywt(18)];
+            return digits[ValueProvider.GetInt32(0)] * ValueProvider.GetInt32(3) * ValueProvider.GetInt32(3) + digits[ValueProvider.GetInt32(2)] * ValueProvider.GetInt32(3) + digits[ValueProvider.GetInt32(18)];
         }
 
         private static int DecodeSeats(string encoded) {
             byte[] digits = CharByteDecoder.DecodeString(encoded);
-            return digits[ValueProvider.ywt(0)] * ValueProvider.ywt(3) * ValueProvider.ywt(3) * ValueProvider.ywt(3) + digits[ValueProvider.ywt(2)] * ValueProvider.ywt(3) * ValueProvider.ywt(3) + digits[ValueProvider.ywt(18)] * ValueProvider.ywt(3) + digits[ValueProvider.ywt(20)];
+            return digits[ValueProvider.GetInt32(0)] * ValueProvider.GetInt32(3) * ValueProvider.GetInt32(3) * ValueProvider.GetInt32(3) + digits[ValueProvider.GetInt32(2)] * ValueProvider.GetInt32(3) * ValueProvider.GetInt32(3) + digits[ValueProvider.GetInt32(18)] * ValueProvider.GetInt32(3) + digits[ValueProvider.GetInt32(20)];
         }
     }
 }

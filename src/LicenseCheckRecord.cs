@@ -1,6 +1,6 @@
 using System;
 
 /// <summary>
-/// Equality compares all four values; Date and Count may be null.
+/// Equality compares all four values; FreeUpgradeExpirationDate and Quantity may be null.
 /// </summary>
-internal record LicenseCheckRecord(bool IsEnabled, DateOnly? Date, int? Count, string Label);
+internal record LicenseCheckRecord(bool TheLicenseHasExpired, DateOnly? FreeUpgradeExpirationDate, int? Quantity, string KeyHash);

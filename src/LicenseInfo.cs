@@ -24,14 +24,14 @@ internal record LicenseInfo(LicenseStatus Status, string LicenseKey, string Lice
     {
         if (Status == LicenseStatus.None)
         {
-            return StringResources.Get(22400);
+            return StringResources.GetString(22400);
         }
 
         if (Status == LicenseStatus.Active
             && !string.IsNullOrEmpty(LicenseKey)
             && !string.IsNullOrEmpty(LicenseSecret))
         {
-            return LicenseKey + StringResources.Get(22410) + LicenseSecret;
+            return LicenseKey + StringResources.GetString(22410) + LicenseSecret;
         }
 
         return string.Empty;
@@ -48,12 +48,12 @@ internal record LicenseInfo(LicenseStatus Status, string LicenseKey, string Lice
             return null;
         }
 
-        if (value == StringResources.Get(22408))
+        if (value == StringResources.GetString(22408))
         {
             return new LicenseInfo(LicenseStatus.None, null, null);
         }
 
-        string[] parts = value.Split(StringResources.Get(22450), StringSplitOptions.None);
+        string[] parts = value.Split(StringResources.GetString(22450), StringSplitOptions.None);
         if (parts.Length < 2)
         {
             return null;

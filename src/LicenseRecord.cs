@@ -1,11 +1,11 @@
 using System;
 
-internal record LicenseRecord(LicenseInfo Left, LicenseCheckRecord Right)
+internal record LicenseRecord(LicenseInfo Info, LicenseCheckRecord Details)
 {
     /// <summary>
     /// Used before any licence loads: no licence, check not passed.
     /// </summary>
     public static readonly LicenseRecord Default = new LicenseRecord(
         LicenseInfo.None,
-        new LicenseCheckRecord(false, default(DateOnly?), ValueProvider.ywt(6), null));
+        new LicenseCheckRecord(false, default(DateOnly?), ValueProvider.GetInt32(6), null));
 }

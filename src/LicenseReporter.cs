@@ -33,10 +33,10 @@ internal class LicenseReporter
         // An explicit no-license setting is reported without calling the shared service.
         if (license.Status == LicenseStatus.None)
         {
-            return LicenseRecord.None;
+            return LicenseRecord.Default;
         }
 
-        LicenseCheckRecord check = _sharedService.CheckLicense(license.LicenseKey, license.LicenseSecret);
+        LicenseCheckRecord check = _sharedService.GetLicenseInfo(license.LicenseKey, license.LicenseSecret);
         if (check == null)
         {
             return null;

@@ -2,17 +2,17 @@ internal static class SecretBootstrap
 {
     internal static void InitializeKey()
     {
-        string key = StringResources.ywn(22113);
+        string key = StringResources.GetString(22113);
 
         TripleDesCipher.SetKey(key.Select(c => (byte)c).ToArray());
-        ElementCrypto.SetKey(Convert.FromBase64String(StringResources.ywn(22024)));
+        ElementCrypto.SetKey(Convert.FromBase64String(StringResources.GetString(22024)));
     }
 
     internal static void InitializeIv()
     {
-        string iv = StringResources.ywn(22235);
+        string iv = StringResources.GetString(22235);
 
         TripleDesCipher.SetIv(iv.Select(c => (byte)c).ToArray());
-        ElementCrypto.SetIv(Convert.FromBase64String(StringResources.ywn(22210)));
+        ElementCrypto.SetIv(Convert.FromBase64String(StringResources.GetString(22210)));
     }
 }

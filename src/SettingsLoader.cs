@@ -11,7 +11,7 @@ internal partial class SettingsLoader : LicenseProvider {
     private static XmlSettings currentSettings;
 
     public SettingsLoader(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory) {
-        _logger = Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger(loggerFactory, StringResources.ywn(21077));
+        _logger = loggerFactory.CreateLogger(StringResources.GetString(21077));
     }
 
     public static void ResetLicenseState(string settingsXml) {
@@ -29,8 +29,8 @@ internal partial class SettingsLoader : LicenseProvider {
     /// Compiles license for component with using license settings and component name.
     /// </summary>
     public virtual string CompileLicense(XmlSettings defaultLicenseProvider, string componentFullName, int version) {
-        if (defaultLicenseProvider == null) throw new ArgumentNullException(StringResources.ywn(21094));
-        if (defaultLicenseProvider.Description == null) throw new InvalidOperationException(StringResources.ywn(21035));
+        if (defaultLicenseProvider == null) throw new ArgumentNullException(StringResources.GetString(21094));
+        if (defaultLicenseProvider.Description == null) throw new InvalidOperationException(StringResources.GetString(21035));
         if (componentFullName == null) componentFullName = "";
 
         byte[] key = TripleDesKeyNormalize(defaultLicenseProvider.Description, defaultLicenseProvider.Level);
@@ -41,13 +41,13 @@ internal partial class SettingsLoader : LicenseProvider {
 
     public virtual string? GetLicenseKey(string filename) {
         string? result = null;
-        GetLicense(filename, (LicenseUsageMode)ValueProvider.ywt(2), ValueProvider.ywt(2) != 0, ref result);
+        GetLicense(filename, (LicenseUsageMode)ValueProvider.GetInt32(2), ValueProvider.GetInt32(2) != 0, ref result);
         return result;
     }
 
     public virtual void SaveLicense(Type type, LicenseDescriptor defaultLicenseProvider) {
         if (defaultLicenseProvider == null)
-            throw new ArgumentNullException(StringResources.ywn(21244));
+            throw new ArgumentNullException(StringResources.GetString(21244));
         string fileName = GetDefaultLicenseFileName(LicenseManager.CurrentContext, type);
         WriteLicenseFile(fileName, defaultLicenseProvider.LicenseKey);
     }
@@ -61,7 +61,7 @@ internal partial class SettingsLoader : LicenseProvider {
 
     public virtual void SaveLicenseFile(string className, LicenseDescriptor defaultLicenseProvider) {
         if (defaultLicenseProvider == null)
-            throw new ArgumentNullException(StringResources.ywn(21220));
+            throw new ArgumentNullException(StringResources.GetString(21220));
         string directory = ResolveLicenseKeyPath(LicenseManager.CurrentContext, null);
         string fileName = Path.Combine(directory, className);
         WriteLicenseFile(fileName, defaultLicenseProvider.LicenseKey);
@@ -87,7 +87,7 @@ internal partial class SettingsLoader : LicenseProvider {
 
     public LicenseDescriptor ValidateLicenseKey(string licenseKey) {
         string? result = null;
-        return GetLicense(licenseKey, LicenseManager.CurrentContext.UsageMode, ValueProvider.ywt(0) != 0, ref result);
+        return GetLicense(licenseKey, LicenseManager.CurrentContext.UsageMode, ValueProvider.GetInt32(0) != 0, ref result);
     }
 
     public LicenseDescriptor ReplaceLicense(string settingsXml, string licenseKey) {
@@ -123,7 +123,7 @@ internal partial class SettingsLoader : LicenseProvider {
             result = GetLicense(licenseKey, context, type);
         }
         if (result == null && allowExceptions)
-            throw new LicenseException(type, instance, StringResources.ywn(21228));
+            throw new LicenseException(type, instance, StringResources.GetString(21228));
         return result;
     }
 
@@ -145,7 +145,7 @@ internal partial class SettingsLoader : LicenseProvider {
         System.Security.Cryptography.DES des = System.Security.Cryptography.DES.Create();
         des.Key = desKey;
         des.IV = desIv;
-        byte[] enCrypted = des.CreateEncryptor().TransformFinalBlock(keyBytes, ValueProvider.ywt(0), keyBytes.Length);
+        byte[] enCrypted = des.CreateEncryptor().TransformFinalBlock(keyBytes, ValueProvider.GetInt32(0), keyBytes.Length);
         return CryptoHelper.ToEncodedString(enCrypted, frequency);
     }
 
@@ -159,13 +159,13 @@ internal partial class SettingsLoader : LicenseProvider {
         System.Security.Cryptography.DES des = System.Security.Cryptography.DES.Create();
         des.IV = desIv;
         des.Key = desKey;
-        return des.CreateDecryptor().TransformFinalBlock(key, ValueProvider.ywt(0), key.Length);
+        return des.CreateDecryptor().TransformFinalBlock(key, ValueProvider.GetInt32(0), key.Length);
     }
 
     private static byte[] PadKey(byte[] key) {
-        if (key.Length == ValueProvider.ywt(7)) {
-            byte[] padded = new byte[CryptoHelper.PassThrough(ValueProvider.ywt(16))];
-            Array.Copy(key, ValueProvider.ywt(0), padded, ValueProvider.ywt(0), key.Length);
+        if (key.Length == ValueProvider.GetInt32(7)) {
+            byte[] padded = new byte[CryptoHelper.PassThrough(ValueProvider.GetInt32(16))];
+            Array.Copy(key, ValueProvider.GetInt32(0), padded, ValueProvider.GetInt32(0), key.Length);
             return padded;
         }
         return key;
@@ -178,14 +178,14 @@ internal partial class SettingsLoader : LicenseProvider {
         byte[] keyNormal = PadKey(TripleDesKeyNormalize(defaultLicenseProvider.Description, defaultLicenseProvider.Level));
 
         System.Security.Cryptography.DES des = System.Security.Cryptography.DES.Create();
-        byte[] iv = new byte[CryptoHelper.PassThrough(ValueProvider.ywt(16))];
-        Array.Copy(keyNormal, ValueProvider.ywt(0), iv, ValueProvider.ywt(0), ValueProvider.ywt(7));
+        byte[] iv = new byte[CryptoHelper.PassThrough(ValueProvider.GetInt32(16))];
+        Array.Copy(keyNormal, ValueProvider.GetInt32(0), iv, ValueProvider.GetInt32(0), ValueProvider.GetInt32(7));
         des.Key = desKey;
         des.IV = iv;
-        byte[] encrypted = des.CreateEncryptor().TransformFinalBlock(keyNormal, ValueProvider.ywt(0), keyNormal.Length);
+        byte[] encrypted = des.CreateEncryptor().TransformFinalBlock(keyNormal, ValueProvider.GetInt32(0), keyNormal.Length);
 
         byte[] checksum = new byte[CryptoHelper.PassThrough(defaultLicenseProvider.Level)];
-        Array.Copy(encrypted, ValueProvider.ywt(0), checksum, ValueProvider.ywt(0), defaultLicenseProvider.Level);
+        Array.Copy(encrypted, ValueProvider.GetInt32(0), checksum, ValueProvider.GetInt32(0), defaultLicenseProvider.Level);
         checksum = PadKey(checksum);
 
         defaultLicenseProvider.Payload = CryptoHelper.SignWithSha1(defaultLicenseProvider.CryptoProvider, keyNormal);
@@ -198,7 +198,7 @@ internal partial class SettingsLoader : LicenseProvider {
         string result = null;
         try {
             if (File.Exists(fileName)) {
-                Stream stream = new FileStream(fileName, (FileMode)ValueProvider.ywt(20), (FileAccess)ValueProvider.ywt(2), (FileShare)ValueProvider.ywt(2));
+                Stream stream = new FileStream(fileName, (FileMode)ValueProvider.GetInt32(20), (FileAccess)ValueProvider.GetInt32(2), (FileShare)ValueProvider.GetInt32(2));
                 StreamReader reader = new StreamReader(stream);
                 result = reader.ReadLine();
                 reader.Close();
@@ -217,7 +217,7 @@ internal partial class SettingsLoader : LicenseProvider {
             string directory = Path.GetDirectoryName(fileName);
             if (!Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
-            Stream stream = new FileStream(fileName, (FileMode)ValueProvider.ywt(18), (FileAccess)ValueProvider.ywt(18), (FileShare)ValueProvider.ywt(0));
+            Stream stream = new FileStream(fileName, (FileMode)ValueProvider.GetInt32(18), (FileAccess)ValueProvider.GetInt32(18), (FileShare)ValueProvider.GetInt32(0));
             StreamWriter writer = new StreamWriter(stream);
             writer.WriteLine(licenseKey);
             writer.Close();
@@ -235,7 +235,7 @@ internal partial class SettingsLoader : LicenseProvider {
 
     protected virtual string GetDefaultLicenseFileName(LicenseContext context, Type type) {
         string directory = ResolveLicenseKeyPath(context, type);
-        return string.Format(StringResources.ywn(21381), directory, type.FullName);
+        return string.Format(StringResources.GetString(21381), directory, type.FullName);
     }
 
     protected virtual void LogLicenseError(string format, string message) {

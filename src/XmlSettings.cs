@@ -21,9 +21,9 @@ internal class XmlSettings
 
     public XmlSettings()
     {
-        m_Level = ValueProvider.ywt(7);
-        m_IsDefault = ValueProvider.ywt(2) != 0;
-        m_CryptoProvider = CryptoHelper.xam();
+        m_Level = ValueProvider.GetInt32(7);
+        m_IsDefault = ValueProvider.GetInt32(2) != 0;
+        m_CryptoProvider = CryptoHelper.CreateRsaProvider();
     }
 
     /// <summary>
@@ -51,7 +51,7 @@ internal class XmlSettings
                 m_Description = value;
                 // Changing the description also replaces the key, so a payload signed with the old
                 // key cannot stay attached to the new description.
-                m_CryptoProvider = CryptoHelper.xam();
+                m_CryptoProvider = CryptoHelper.CreateRsaProvider();
                 m_Payload = null;
                 m_Checksum = null;
             }
@@ -71,9 +71,9 @@ internal class XmlSettings
         {
             // The range check runs before the equality check, so an out-of-range value throws even
             // if it matches the stored level.
-            if (value < ValueProvider.ywt(7) || value > ValueProvider.ywt(8))
+            if (value < ValueProvider.GetInt32(7) || value > ValueProvider.GetInt32(8))
             {
-                throw new ArgumentOutOfRangeException(StringResources.ywn(21572), StringResources.ywn(21576));
+                throw new ArgumentOutOfRangeException(StringResources.GetString(21572), StringResources.GetString(21576));
             }
 
             // Assigning the same level again keeps the existing payload and checksum; only a real
@@ -111,10 +111,10 @@ internal class XmlSettings
         {
             if (!m_IsDefault)
             {
-                return ValueProvider.ywt(9);
+                return ValueProvider.GetInt32(9);
             }
 
-            return ValueProvider.ywt(10);
+            return ValueProvider.GetInt32(10);
         }
     }
 
@@ -128,10 +128,10 @@ internal class XmlSettings
         get
         {
             // A null payload marks the value as stale; edits to Description or Level reset it to
-            // null so the next read calls SettingsLoader.wyy to rebuild it from the current state.
+            // null so the next read calls SettingsLoader.DecodeLicenseData to rebuild it from the current state.
             if (m_Payload == null)
             {
-                SettingsLoader.wyy(this);
+                SettingsLoader.DecodeLicenseData(this);
             }
 
             return m_Payload;
@@ -148,7 +148,7 @@ internal class XmlSettings
         {
             if (m_Checksum == null)
             {
-                SettingsLoader.wyy(this);
+                SettingsLoader.DecodeLicenseData(this);
             }
 
             return m_Checksum;
@@ -199,47 +199,47 @@ internal class XmlSettings
         while (xml.IsStartElement())
         {
             string name = xml.Name;
-            if (name == StringResources.ywn(21535))
+            if (name == StringResources.GetString(21535))
             {
                 m_Label = xml.ReadElementString();
             }
-            else if (name == StringResources.ywn(21563))
+            else if (name == StringResources.GetString(21563))
             {
                 m_Description = xml.ReadElementString();
             }
-            else if (name == StringResources.ywn(21507))
+            else if (name == StringResources.GetString(21507))
             {
-                CryptoHelper.xaf(m_CryptoProvider, xml, StringResources.ywn(21507));
+                CryptoHelper.ReadRsaKey(m_CryptoProvider, xml, StringResources.GetString(21507));
             }
-            else if (name == StringResources.ywn(21547))
+            else if (name == StringResources.GetString(21547))
             {
-                m_Payload = CryptoHelper.xac(xml, StringResources.ywn(21547));
+                m_Payload = CryptoHelper.ReadNamedBase64Element(xml, StringResources.GetString(21547));
             }
-            else if (name == StringResources.ywn(21723))
+            else if (name == StringResources.GetString(21723))
             {
-                m_Checksum = CryptoHelper.xac(xml, StringResources.ywn(21723));
+                m_Checksum = CryptoHelper.ReadNamedBase64Element(xml, StringResources.GetString(21723));
             }
-            else if (name == StringResources.ywn(21559))
+            else if (name == StringResources.GetString(21559))
             {
                 // Values loaded here go straight to the fields, skipping the Level range check and
                 // leaving any loaded payload and checksum in place.
                 m_Level = int.Parse(xml.ReadElementString(), CultureInfo.InvariantCulture);
             }
-            else if (name == StringResources.ywn(21706))
+            else if (name == StringResources.GetString(21706))
             {
                 m_IsEnabled = bool.Parse(xml.ReadElementString());
             }
-            else if (name == StringResources.ywn(21734))
+            else if (name == StringResources.GetString(21734))
             {
                 m_Mode = (ReportFrequency)Enum.Parse(typeof(ReportFrequency), xml.ReadElementString());
             }
-            else if (name == StringResources.ywn(21737))
+            else if (name == StringResources.GetString(21737))
             {
                 m_IsDefault = bool.Parse(xml.ReadElementString());
             }
             else
             {
-                throw new InvalidOperationException(string.Format(StringResources.ywn(21659), xml.Name));
+                throw new InvalidOperationException(string.Format(StringResources.GetString(21659), xml.Name));
             }
         }
 
@@ -251,38 +251,38 @@ internal class XmlSettings
     /// </summary>
     public virtual void WriteXmlContent(XmlWriter writer, bool includePrivateData)
     {
-        writer.WriteStartElement(StringResources.ywn(21838));
-        writer.WriteElementString(StringResources.ywn(21859), Label);
+        writer.WriteStartElement(StringResources.GetString(21838));
+        writer.WriteElementString(StringResources.GetString(21859), Label);
         // Without private data the description is left out, and the crypto helper is told to do
         // the same for the key.
         if (includePrivateData)
         {
-            writer.WriteElementString(StringResources.ywn(21783), Description);
+            writer.WriteElementString(StringResources.GetString(21783), Description);
         }
 
-        CryptoHelper.xae(CryptoProvider, writer, StringResources.ywn(21767), includePrivateData);
-        // Reading Payload or Checksum while unset first calls SettingsLoader.wyy(this), so
+        CryptoHelper.WriteRsaKey(CryptoProvider, writer, StringResources.GetString(21767), includePrivateData);
+        // Reading Payload or Checksum while unset first calls SettingsLoader.DecodeLicenseData(this), so
         // serializing can recompute them as a side effect before writing.
-        writer.WriteElementString(StringResources.ywn(21771), Convert.ToBase64String(Payload));
-        writer.WriteElementString(StringResources.ywn(21819), Convert.ToBase64String(Checksum));
-        writer.WriteElementString(StringResources.ywn(21802), Level.ToString(CultureInfo.InvariantCulture));
+        writer.WriteElementString(StringResources.GetString(21771), Convert.ToBase64String(Payload));
+        writer.WriteElementString(StringResources.GetString(21819), Convert.ToBase64String(Checksum));
+        writer.WriteElementString(StringResources.GetString(21802), Level.ToString(CultureInfo.InvariantCulture));
         // IsEnabled, Mode and IsDefault are written only when they differ from what ReadXmlContent
         // leaves in place when the element is missing, which keeps the output short.
         if (IsEnabled)
         {
-            writer.WriteElementString(StringResources.ywn(21982), IsEnabled.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString(StringResources.GetString(21982), IsEnabled.ToString(CultureInfo.InvariantCulture));
         }
 
         if (Mode != default(ReportFrequency))
         {
-            writer.WriteElementString(StringResources.ywn(22004), Mode.ToString());
+            writer.WriteElementString(StringResources.GetString(22004), Mode.ToString());
         }
 
         // IsDefault is written only when false; when the element is absent after a load, the value
         // set by the constructor remains.
         if (!IsDefault)
         {
-            writer.WriteElementString(StringResources.ywn(21999), IsDefault.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString(StringResources.GetString(21999), IsDefault.ToString(CultureInfo.InvariantCulture));
         }
 
         writer.WriteEndElement();

@@ -39,7 +39,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 				return null;
 
 			// Trial responses carry only the quantity, never name or key.
-			if (status.Info.Status == LicenseType.Trial)
+			if (status.Info.Status == LicenseStatus.None)
 			{
 				return new LicenseViewModel
 				{
@@ -76,7 +76,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
 			{
 				// Surrounding whitespace is trimmed so pasted keys still match; null inputs pass
 				// through as null.
-				var result = _licenseDataProvider.GetLicenseDetails(licenseName?.Trim(), licenseKey?.Trim());
+				var result = _licenseDataProvider.GetLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
 
 				if (result == null)
 					return LicenseCheckResult.InvalidLicenseKey;

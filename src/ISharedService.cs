@@ -1,0 +1,4 @@
+internal interface ISharedService
+{
+    LicenseCheckRecord? GetLicenseInfo(string tenantName, string? licenseKey);
+}

@@ -1,0 +1,5 @@
+internal enum LicenseStatus
+{
+    None,
+    Active
+}
