@@ -118,6 +118,7 @@ public class WebHostController
             ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
 
             _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
 
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
@@ -141,6 +142,25 @@ public class WebHostController
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Initializes and starts the server with the program's own arguments; gives its URL, or null
+    /// when it could not start.
+    /// </summary>
+    public string? Start(CancellationToken cancellationToken)
+    {
+        return Start(ServerStartupArguments.Parse(Environment.GetCommandLineArgs()[1..]), cancellationToken);
+    }
+
+    public string? Start(ServerStartupArguments startupArguments, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+
+        SecretBootstrap.InitializeKey();
+        SecretBootstrap.InitializeIv();
+
+        return Initialize<Startup>(startupArguments, [], start: true);
     }
 
     public void Shutdown()

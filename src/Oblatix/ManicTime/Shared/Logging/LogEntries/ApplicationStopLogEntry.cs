@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Logging.LogEntries;
+
+public class ApplicationStopLogEntry
+{
+    public override string ToString() => "Application stopped.";
+}
