@@ -1,48 +1,17 @@
 using System.Data.Common;
 using Autofac;
-using Oblatix.ManicTime.Server.Activity;
-using Oblatix.ManicTime.Server.ActivityTypes;
 using Oblatix.ManicTime.Server.Authentication;
-using Oblatix.ManicTime.Server.Authentication.PasswordHash;
-using Oblatix.ManicTime.Server.Categories;
-using Oblatix.ManicTime.Server.Health;
-using Oblatix.ManicTime.Server.Heuristics;
-using Oblatix.ManicTime.Server.Integrations.Github;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves.Database;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveTypes;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Leaves;
-using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Mailing.SummaryReportMail.Team.Daily;
 using Oblatix.ManicTime.Server.Notifications;
-using Oblatix.ManicTime.Server.ProductivityAndCategories;
-using Oblatix.ManicTime.Server.Projects;
-using Oblatix.ManicTime.Server.ProjectsSuggestion;
-using Oblatix.ManicTime.Server.RecalculateScope;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Settings.CustomWorkTime;
-using Oblatix.ManicTime.Server.TagCombinations;
-using Oblatix.ManicTime.Server.Tags;
-using Oblatix.ManicTime.Server.Teams;
-using Oblatix.ManicTime.Server.Timeline;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.Leave.LeaveType;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.ProductivityRules;
-using Oblatix.ManicTime.Server.UiHandlers.Home.LoginForm;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Login;
-using Oblatix.ManicTime.Shared.Login.Nonce;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Model;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Projects;
-using Oblatix.ManicTime.Shared.Query;
-using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utils.Weekday;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -53,7 +22,7 @@ public partial class UserService : IUserService
         CancellationToken cancellationToken = default)
     {
         {
-            using var profiler = Profiler.Task("UserService.RemoveAllUserReferences");
+            using var profiler = Profiler.NewTask("UserService.RemoveAllUserReferences");
 
             #region own data
 
@@ -182,6 +151,30 @@ public partial class UserService : IUserService
             // The account row is deleted last, so if any earlier step throws, the user still
             // exists and the whole removal can be run again.
             await _userDatabase.DeleteAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
+    {
+        foreach (var timeline in await _timelineService.GetTimelinesAsync(userId, cancellationToken).ConfigureAwait(false))
+        {
+            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "User removed", null, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Custom work time is kept in the global settings per user id.
+    /// </summary>
+    private const string CustomWorkTimeSettingsKey = "CustomWorkTime";
+
+    private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
+    {
+        using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
+        var customWorkTimes = updater.Get<Dictionary<string, object>>(CustomWorkTimeSettingsKey);
+        if (customWorkTimes != null && customWorkTimes.Remove(userId.ToString()))
+        {
+            updater.Set(CustomWorkTimeSettingsKey, customWorkTimes);
+            await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
     }
 }
