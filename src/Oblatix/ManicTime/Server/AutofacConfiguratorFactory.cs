@@ -43,6 +43,8 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
     {
         IContainer? container = null;
         var builder = new ContainerBuilder();
+        // Registers IServiceProvider and the scope factory for the classes that take them.
+        builder.Populate([]);
 
         builder.RegisterInstance(appSettings);
         builder.RegisterInstance(startupArguments);
