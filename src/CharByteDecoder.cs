@@ -13,7 +13,7 @@ internal static class CharByteDecoder
 
         byte[] bytes = new byte[data.Length];
 
-        for (int i = 0; i < bytes.Length; i += 2)
+        for (int i = 0; i < bytes.Length; i++)
             bytes[i] = ToByte(data[i]);
 
         return bytes;

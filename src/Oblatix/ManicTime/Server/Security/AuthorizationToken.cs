@@ -13,17 +13,14 @@ public enum Operation
 /// </summary>
 public class AuthorizationToken
 {
-    public static readonly AuthorizationToken NotSet = new AuthorizationToken(null, []);
+    public static readonly AuthorizationToken NotSet = new AuthorizationToken([]);
 
     private readonly HashSet<Operation> _operations;
 
-    public AuthorizationToken(int? userId, IEnumerable<Operation> operations)
+    public AuthorizationToken(IEnumerable<Operation> operations)
     {
-        UserId = userId;
         _operations = operations.ToHashSet();
     }
-
-    public int? UserId { get; }
 
     public bool IsAuthorized(Operation operation) => _operations.Contains(operation);
 

@@ -20,11 +20,11 @@ public class AuthorizationTokenAccessor(IHttpContextAccessor httpContextAccessor
 
     private static AuthorizationToken FromPrincipal(ClaimsPrincipal? principal)
     {
-        if (principal?.Identity?.IsAuthenticated != true || !int.TryParse(principal.FindFirstValue(ClaimTypes.NameIdentifier), out int userId))
+        if (principal?.Identity?.IsAuthenticated != true)
         {
             return AuthorizationToken.NotSet;
         }
 
-        return new AuthorizationToken(userId, principal.IsInRole(ServerRoleDatabase.Administrators) ? Enum.GetValues<Operation>() : []);
+        return new AuthorizationToken(principal.IsInRole(ServerRoleDatabase.Administrators) ? Enum.GetValues<Operation>() : []);
     }
 }
