@@ -29,8 +29,6 @@ public class ServerStartupArguments
                 case "--service":
                     arguments.Service = true;
                     break;
-                default:
-                    throw new ArgumentException($"Unknown argument: {args[i]}");
             }
         }
 

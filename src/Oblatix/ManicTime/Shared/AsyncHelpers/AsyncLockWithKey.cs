@@ -58,15 +58,10 @@ public class AsyncLockWithKey(bool ignoreCase)
 
     private sealed class Releaser(AsyncLockWithKey owner, string key, Entry entry) : IDisposable
     {
-        private int _released;
-
         public void Dispose()
         {
-            if (Interlocked.Exchange(ref _released, 1) == 0)
-            {
-                entry.Semaphore.Release();
-                owner.Leave(key, entry);
-            }
+            entry.Semaphore.Release();
+            owner.Leave(key, entry);
         }
     }
 }
