@@ -135,7 +135,6 @@ public class GlobalAppSettings
     {
         private readonly GlobalAppSettings _owner;
         private readonly SettingsScope[] _ownScopes;
-        private bool _disposed;
 
         /// <summary>
         /// Reads its own scopes, then the global scope; writes its own scopes.
@@ -174,11 +173,7 @@ public class GlobalAppSettings
 
         public void Dispose()
         {
-            if (!_disposed)
-            {
-                _disposed = true;
-                _owner._updaterLock.Release();
-            }
+            _owner._updaterLock.Release();
         }
     }
 }

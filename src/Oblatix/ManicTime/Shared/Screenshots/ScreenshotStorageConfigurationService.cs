@@ -16,11 +16,6 @@ public class ScreenshotStorageConfigurationService(GlobalAppSettings globalAppSe
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
-        if (DefaultProviderName != "LocalDisk")
-        {
-            throw new NotSupportedException($"Screenshot storage {DefaultProviderName} is not supported.");
-        }
-
         Directory.CreateDirectory(GetScreenshotsDir(globalAppSettings.GetSnapshot()));
         return Task.CompletedTask;
     }

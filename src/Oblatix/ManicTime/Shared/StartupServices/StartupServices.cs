@@ -49,11 +49,6 @@ public class StorageConfigurationStartupService(ServerDatabase database) : IStar
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        if (DefaultProviderName != "SQLite")
-        {
-            throw new NotSupportedException($"Storage provider {DefaultProviderName} is not supported.");
-        }
-
         await database.CreateTablesAsync(cancellationToken);
         ApplicationLog.WriteInfo("Database: " + database.FilePath);
     }
