@@ -253,10 +253,15 @@ internal static class CryptoHelper
     public static byte[] FromBase32String(string value)
     {
         value = StripCharacters(value, StringResources.GetString(23723));
-        value = value.ToUpper();
+        value = value.ToUpperInvariant();
 
         var alphabet = StringResources.GetString(23893);
         var result = new byte[value.Length * 5 / 8];
+
+        if (result.Length == 0)
+        {
+            return result;
+        }
 
         if (value.Length < 3)
         {

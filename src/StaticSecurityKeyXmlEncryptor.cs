@@ -90,7 +90,7 @@ internal class XmlElementRepository(IGlobalAppSettingsSnapshot applicationSettin
         return
             !dir.Exists
                 ? []
-                : dir.EnumerateFileSystemInfos("*", SearchOption.TopDirectoryOnly)
+                : dir.EnumerateFiles("*.dat", SearchOption.TopDirectoryOnly)
                     .Select(_elementFromFile)
                     .Where(x => x is not null)!
                     .Cast<XElement>()
@@ -127,9 +127,10 @@ internal class XmlElementRepository(IGlobalAppSettingsSnapshot applicationSettin
         catch (Exception e)
         {
             _logger.LogError(e, "Failed to load file {File}", oldKeyFile.FullName);
-            // A file that cannot be read or decrypted, for example after the key or IV changed, is
-            // deleted, so that key is lost for good.
-            File.Delete(oldKeyFile.FullName);
+            // A file that cannot be decrypted, for example after the key or IV changed, is deleted,
+            // so that key is lost for good; one that cannot be read now is kept for the next load.
+            if (e is not IOException and not UnauthorizedAccessException)
+                File.Delete(oldKeyFile.FullName);
             return null;
         }
     }

@@ -82,7 +82,12 @@ public class AdminEndpointTests
         using var server = TestServer.Start(new { DeploymentContent = new { Server = new { Password = "pw" } } });
         server.AddUser("admin", administrator: true);
         server.AddUser("locked", lockSecret: "x");
+        server.AddUser("joe");
         var admin = server.Client("admin");
+
+        var joe = server.Client("joe");
+        Assert.Equal(HttpStatusCode.Forbidden, (await joe.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await joe.GetAsync("/ui-api/setup/checkUser?clientUsername=admin")).StatusCode);
 
         Assert.Equal("""{"server":{"url":null,"password":"pw"},"_override":null}""", await admin.GetStringAsync("/ui-api/setup"));
 

@@ -33,8 +33,11 @@ public class DataProtectionTests
 
         Directory.CreateDirectory(keysDir);
         File.WriteAllText(Path.Combine(keysDir, "broken.dat"), "not a key");
+        File.WriteAllText(Path.Combine(keysDir, "readme.txt"), "kept");
+        Directory.CreateDirectory(Path.Combine(keysDir, "old.dat"));
         Assert.Empty(repository.GetAllElements());
-        Assert.Empty(Directory.GetFiles(keysDir));
+        Assert.Equal([Path.Combine(keysDir, "readme.txt")], Directory.GetFiles(keysDir));
+        Assert.True(Directory.Exists(Path.Combine(keysDir, "old.dat")));
 
         Assert.Throws<InvalidOperationException>(() => repository.StoreElement(new XElement("key"), "../outside"));
         Assert.Empty(Directory.GetFiles(server.DataDir, "*.dat", SearchOption.AllDirectories));
