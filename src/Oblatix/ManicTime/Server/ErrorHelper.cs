@@ -18,14 +18,14 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        Tuple<string, string, string, string>? tuple = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        Tuple<string, string, string, string>? tuple = await GetTimelineHeaderAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 
         return tuple == null
             ? $"Error on timeline {timelineKey}. {ex}"
             : $"Error on timeline {tuple.Item1}, {tuple.Item2}, {tuple.Item3}, {tuple.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>?> GetTimelineHeaderAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {
@@ -34,11 +34,9 @@ public class ErrorHelper
             if (timeline == null)
                 return null;
 
-            var ownerId = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false)).SingleOrDefault();
+            var owner = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false)).SingleOrDefault();
 
-            var header = Tuple.Create(timelineKey, ownerId == null ? "" : ownerId.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
-
-            return header;
+            return Tuple.Create(timelineKey, owner == null ? "" : owner.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
         }
         catch (Exception ex)
         {
