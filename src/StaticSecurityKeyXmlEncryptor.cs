@@ -45,8 +45,7 @@ internal static class ElementCrypto
 
         memoryStream.Position = 0;
 
-        byte[] res = memoryStream.ToArray();
-        return res;
+        return memoryStream.ToArray();
     }
 
     public static XElement DecryptElement(byte[] bytes)
@@ -54,7 +53,6 @@ internal static class ElementCrypto
         if (GetKey is null || GetIV is null)
             throw new InvalidOperationException($"KeyResolver not set");
 
-        XElement result;
         using var aes = Aes.Create();
         using var decryptor = aes.CreateDecryptor(GetKey(), GetIV());
         using var memoryStream = new MemoryStream();
@@ -67,8 +65,7 @@ internal static class ElementCrypto
 
         memoryStream.Position = 0;
 
-        result = XElement.Load(memoryStream);
-        return result;
+        return XElement.Load(memoryStream);
     }
 }
 

@@ -47,9 +47,7 @@ public class SetupController: Controller
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 
-        DeploymentFileDto deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent();
-
-        return deploymentContent;
+        return _globalAppSettings.GetSnapshot().GetDeploymentContent();
     }
 
     [Authorize]
