@@ -76,11 +76,11 @@ public class WebHostController
         }
     }
 
-    private void ExecuteAndLogError(Action a)
+    private void ExecuteAndLogError(Action action)
     {
         try
         {
-            a();
+            action();
         }
         catch (Exception ex)
         {

@@ -17,12 +17,12 @@ public static class AppInsightsConfigurationExtensions
         // out-of-range value leaves the chain untouched.
         if (settings.Percentage is >= 0 and <= 100)
         {
-            var builder = app.ApplicationServices.GetService<Microsoft.ApplicationInsights.Extensibility.TelemetryConfiguration>()!.DefaultTelemetrySink.TelemetryProcessorChainBuilder;
+            var builder = app.ApplicationServices.GetService<TelemetryConfiguration>()!.DefaultTelemetrySink.TelemetryProcessorChainBuilder;
             if (settings.ExcludedCategories is not null || settings.ExcludedMinSeverityLevel is not null)
             {
                 // Added before UseSampling so it can raise an item's SamplingPercentage to 100
                 // before the sampler sees it.
-                builder.Use(a => new ExtendedSamplingTelemetryProcessor(a, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
+                builder.Use(next => new ExtendedSamplingTelemetryProcessor(next, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
             }
             // Telemetry type names are joined with commas, e.g. ["Event","Exception"] gives
             // "Event,Exception".
